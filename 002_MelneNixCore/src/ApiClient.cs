@@ -84,9 +84,10 @@ public sealed class ApiClient
     public async Task<UploadResult> UploadAsync(MeasurementUpload m, CancellationToken ct = default)
     {
         using var res = await _http.SendAsync(Req(HttpMethod.Post, "api/app/meres", m), ct);
-        // The body is parsed whatever the status; only a null result is replaced, with a message
-        // such as "HTTP 500".
-        return await res.Content.ReadFromJsonAsync<UploadResult>(ct)
+        // The body is parsed whatever the status; only an empty body or a null result is
+        // replaced, with a message such as "HTTP 500".
+        var body = await res.Content.ReadAsStringAsync(ct);
+        return (string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<UploadResult>(body, JsonSerializerOptions.Web))
                ?? new UploadResult(false, null, null, $"HTTP {(int)res.StatusCode}", null);
     }
 

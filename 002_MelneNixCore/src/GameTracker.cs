@@ -2,7 +2,7 @@
  * Counts how often each process is observed and picks which one to monitor, preferring executables
  * listed in the catalogue. Observe builds per-executable hit streaks, and CurrentTarget reads them
  * against the same clock. GpuSample holds one set of GPU readings, where only the name is
- * required.
+ * required, and HwSample one whole hardware reading.
  */
 using System.IO;
 
@@ -65,3 +65,12 @@ public sealed class GameTracker
 
 public sealed record GpuSample(string Name, double? Load = null, double? VramGb = null, double? VramTotalGb = null,
     double? TempC = null, double? ClockMhz = null, double? MemClockMhz = null, double? PowerW = null, double? FanPct = null);
+
+/// <summary>
+/// Egy hardver-leolvasás: a mért kártya, a processzor és a memória értékei, a második kártya és a
+/// magonkénti sorok; ami nem olvasható, az null.
+/// </summary>
+public sealed record HwSample(double? GpuLoad, double? CpuLoad, double? VramGb, double? VramTotalGb,
+    double? GpuTempC, double? GpuClockMhz, double? GpuMemClockMhz, double? GpuPowerW, double? GpuFanPct,
+    double? CpuTempC, double? CpuClockMhz, double? CpuPowerW, double? RamUsedGb, double? RamTotalGb,
+    GpuSample? Gpu2, IReadOnlyList<CoreSample>? Cores);

@@ -201,6 +201,10 @@ public sealed class SavedMeasurement
 
     /// <summary>When this record was uploaded - null while it is still only on disk here.</summary>
     public DateTime? UploadedAt { get; set; }
+
+    /// <summary>Beküldve-e: az UploadedAt-ből, külön nem tároljuk.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool Uploaded => UploadedAt != null;
 }
 
 /// <summary>

@@ -112,7 +112,7 @@ public static class OverlayKinds
 
     // ---------- csoportok ----------
     /// <summary>kulcs, felirat, kind-készlet.</summary>
-    public static readonly (string Key, string Label, string[] Kinds)[] Groups =
+    public static readonly (string Group, string Label, string[] Kinds)[] Groups =
     [
         ("kartya", "Animált kártyák", Cards),
         ("teljesitmeny", "Teljesítmény", [Fps, Frametime, Graph, Low1, Game, Rec]),
@@ -126,7 +126,7 @@ public static class OverlayKinds
 
     /// <summary>A widget csoportja — ismeretlenre üres.</summary>
     public static string GroupOf(string kind)
-        => Groups.FirstOrDefault(g => g.Kinds.Contains(kind)).Key ?? "";
+        => Groups.FirstOrDefault(g => g.Kinds.Contains(kind)).Group ?? "";
 
     /// <summary>Felirat.</summary>
     public static string Label(string kind) => kind switch

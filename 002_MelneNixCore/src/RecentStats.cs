@@ -30,6 +30,12 @@ public sealed class RecentStats(double windowMs = 60000)
     /// <summary>Hány képkocka van a mintában.</summary>
     public int Count => _q.Count;
 
+    /// <summary>A mintában lévő képkockaidők összege (ms).</summary>
+    internal double SumMs => _sum;
+
+    /// <summary>A minta képkockaidői, a legrégebbitől.</summary>
+    internal double[] Frames() => _q.ToArray();
+
     /// <summary>
     /// E.g. 120 frames summing to 1000 ms give 120 FPS.
     /// </summary>

@@ -15,6 +15,31 @@ using System.Text.RegularExpressions;
 namespace MelneNix.Core;
 
 /// <summary>
+/// Egy beállításfájlból kiolvasott értékek; Source a fájl fajtája, Reliability a megbízhatósága.
+/// </summary>
+public sealed record DetectedSettings(
+    string? Resolution, string? Preset, string? Upscaler, string? FrameGen, string? RayTracing,
+    string Source, string Reliability, string? Note)
+{
+    /// <summary>Adott-e a fájl bármit: az öt érték egyikét vagy megjegyzést.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool Any => Resolution != null || Preset != null || Upscaler != null || FrameGen != null
+                       || RayTracing != null || Note != null;
+}
+
+/// <summary>
+/// A mappák, ahol a játékok a beállításaikat tartják: helyi alkalmazásadatok, dokumentumok, Steam.
+/// </summary>
+public sealed record SettingsRoots(string LocalAppData, string Documents, string Steam)
+{
+    /// <summary>Az aktuális felhasználó mappái; a Steam a szokásos telepítési helyén.</summary>
+    public static SettingsRoots FromEnvironment() => new(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam"));
+}
+
+/// <summary>
 /// Ismert beállításfájl-formátumok (Unreal, CS2, Rockstar, Cyberpunk) értelmezése.
 /// </summary>
 public static class SettingsParsers
@@ -222,4 +247,49 @@ public static class GameSettingsDetector
     /// </summary>
     static string? Newest(IEnumerable<string> files)
         => files.Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+
+    /// <summary>
+    /// Finds the game's settings file under the roots, reads the newest candidate with the
+    /// matching parser and notes which file was read, or that none was found. Unknown exes are
+    /// looked up as Unreal Engine projects whose folder matches the game's name or the exe's stem.
+    /// </summary>
+    public static DetectedSettings? Detect(string exe, string game, SettingsRoots roots, List<string>? notes = null)
+    {
+        var stem = Path.GetFileNameWithoutExtension(exe);
+        var rockstar = Path.Combine(roots.Documents, "Rockstar Games");
+        (IEnumerable<string> files, Func<string, DetectedSettings?> parse) known = stem.ToLowerInvariant() switch
+        {
+            "cs2" => (Dirs(Path.Combine(roots.Steam, "userdata"))
+                          .Select(d => Path.Combine(d, "730", "local", "cfg", "cs2_video.txt")), SettingsParsers.ParseCs2),
+            "cyberpunk2077" => ([Path.Combine(roots.LocalAppData, "CD Projekt Red", "Cyberpunk 2077", "UserSettings.json")],
+                                text => SettingsParsers.ParseCyberpunk(text, out _)),
+            "gta5" => ([Path.Combine(rockstar, "GTA V", "settings.xml")], SettingsParsers.ParseRockstar),
+            "rdr2" => ([Path.Combine(rockstar, "Red Dead Redemption 2", "Settings", "system.xml")], SettingsParsers.ParseRockstar),
+            _ => (Dirs(roots.LocalAppData).Where(d => Matches(Path.GetFileName(d), game, stem))
+                      .SelectMany(d => new[] { "Windows", "WindowsClient", "WindowsNoEditor" }
+                          .Select(p => Path.Combine(d, "Saved", "Config", p, "GameUserSettings.ini"))),
+                  SettingsParsers.ParseUnreal),
+        };
+        var file = Newest(known.files);
+        if (file == null)
+        {
+            notes?.Add("Nem található beállításfájl ehhez: " + exe);
+            return null;
+        }
+        notes?.Add("Beállításfájl: " + file);
+        return known.parse(File.ReadAllText(file));
+    }
+
+    /// <summary>
+    /// An Unreal project folder matches when its name, without a trailing "Game", starts the
+    /// game's name or the exe's stem: FortniteGame fits FortniteClient-Win64-Shipping.
+    /// </summary>
+    static bool Matches(string folder, string game, string stem)
+    {
+        var key = Norm(folder);
+        if (key.EndsWith("game")) key = key[..^4];
+        return key.Length > 0 && (Norm(game).StartsWith(key) || Norm(stem).StartsWith(key));
+    }
+
+    static string[] Dirs(string path) => Directory.Exists(path) ? Directory.GetDirectories(path) : [];
 }
