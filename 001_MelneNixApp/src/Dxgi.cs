@@ -12,6 +12,9 @@ using MelneNix.Core;
 
 namespace MelneNix.App;
 
+/// <summary>Egy hardveres videókártya: LUID (GpuCounters.Format alakban), név, gyártókód, dedikált memória GiB-ben.</summary>
+public sealed record DxgiAdapter(string Luid, string Name, uint VendorId, double DedicatedGb);
+
 /// <summary>
 /// DXGI-vel felsorolja, mely fizikai videókártyák elérhetők a gépen (LUID alapján).
 /// Tipikusan több elem: integrált + dedikált (Optimus-os laptop), vagy eGPU.

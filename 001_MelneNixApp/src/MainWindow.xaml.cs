@@ -910,6 +910,44 @@ public partial class MainWindow : Window
         RefreshSaved();
     }
 
+    /// <summary>A mentett mérések listája, a legújabb elöl: soronként játék, FPS, dátum,
+    /// beküldve-e, megnyitás és törlés.</summary>
+    private void RefreshSaved()
+    {
+        SavedList.Children.Clear();
+        foreach (var s in _store.Load())
+        {
+            var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            DockPanel.SetDock(buttons, Dock.Right);
+            var open = new Button { Content = "Megnyitás", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 0, 0, 0) };
+            open.Click += (_, _) => OpenSaved(s);
+            var delete = new Button { Content = "Törlés", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(4, 0, 0, 0) };
+            delete.Click += (_, _) => DeleteSaved(s);
+            buttons.Children.Add(open);
+            buttons.Children.Add(delete);
+            row.Children.Add(buttons);
+            row.Children.Add(new TextBlock
+            {
+                Text = $"{s.Result.Game} · {Math.Round(s.Result.AverageFps)} FPS · 1% low {Math.Round(s.Result.Low1Fps)}"
+                       + $" · {s.SavedAt:yyyy. MM. dd. HH:mm}" + (s.Uploaded ? " · beküldve" : " · nincs beküldve"),
+                VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis
+            });
+            SavedList.Children.Add(row);
+        }
+    }
+
+    /// <summary>Egy mentett mérés az eredménykártyára, aktuálisként: így még beküldhető.</summary>
+    private void OpenSaved(SavedMeasurement s)
+    {
+        _last = s.Result;
+        _info = new DetectedInfo(s.Settings, s.WindowResolution, s.Modules, s.GameVersion);
+        _lastId = s.Id;
+        _lastSent = s.Uploaded;
+        _lastGpuName = s.GpuName;
+        ShowResult();
+    }
+
     /// <summary>Az utolsó mérés eredménykártyája.</summary>
     private void ShowResult()
     {

@@ -82,7 +82,7 @@ public sealed class Telemetry : IDisposable
         // order, so the largest adapter gets the largest device. Any extras on either side stay
         // unpaired.
         var nv = _adapters.Where(a => a.Vendor == 0x10DE).OrderByDescending(a => a.DedicatedGb).ToList();
-        var devs = _nvml.Devices.OrderByDescending(d => d.TotalGb).ToList();
+        var devs = _nvml.Devices.OrderByDescending(d => d.VramTotal).ToList();
         for (var i = 0; i < nv.Count && i < devs.Count; i++) nv[i].NvDev = devs[i].Dev;
         // A lone placeholder adapter gets NVML's own best device, since there is no ranking to
         // pair by.
