@@ -257,7 +257,7 @@ public static class GameSettingsDetector
     {
         var stem = Path.GetFileNameWithoutExtension(exe);
         var rockstar = Path.Combine(roots.Documents, "Rockstar Games");
-        (IEnumerable<string> files, Func<string, DetectedSettings?> parse) known = stem.ToLowerInvariant() switch
+        (IEnumerable<string> files, Func<string, DetectedSettings?> parse) place = stem.ToLowerInvariant() switch
         {
             "cs2" => (Dirs(Path.Combine(roots.Steam, "userdata"))
                           .Select(d => Path.Combine(d, "730", "local", "cfg", "cs2_video.txt")), SettingsParsers.ParseCs2),
@@ -270,14 +270,14 @@ public static class GameSettingsDetector
                           .Select(p => Path.Combine(d, "Saved", "Config", p, "GameUserSettings.ini"))),
                   SettingsParsers.ParseUnreal),
         };
-        var file = Newest(known.files);
+        var file = Newest(place.files);
         if (file == null)
         {
             notes?.Add("Nem található beállításfájl ehhez: " + exe);
             return null;
         }
         notes?.Add("Beállításfájl: " + file);
-        return known.parse(File.ReadAllText(file));
+        return place.parse(File.ReadAllText(file));
     }
 
     /// <summary>
