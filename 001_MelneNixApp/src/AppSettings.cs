@@ -32,7 +32,7 @@ public sealed class AppSettings
     public double OverlayScale { get; set; } = 1.0;        // a szöveg mérete az átfedésben
     public OverlayLayout Layout { get; set; } = OverlayLayout.Default();   // az átfedés elrendezése
 
-    private static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelneNix");
+    internal static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelneNix");
     private static string FilePath => Path.Combine(Dir, "beallitasok.json");
     private static string TokenPath => Path.Combine(Dir, "token.dat");
 

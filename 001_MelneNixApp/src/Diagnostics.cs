@@ -12,8 +12,7 @@ namespace MelneNix.App;
 /// <summary>Az utolsó mérés diagnosztikai fájlja (%AppData%\MelneNix\diagnosztika.txt).</summary>
 public static class Diagnostics
 {
-    private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MelneNix", "diagnosztika.txt");
+    private static string FilePath => Path.Combine(AppSettings.Dir, "diagnosztika.txt");
 
     public static void Write(MeasurementResult r, DetectedInfo info, List<string> notes)
     {
@@ -31,7 +30,7 @@ public static class Diagnostics
                 .AppendLine("Modulok: " + string.Join(", ", info.Modules))
                 .AppendLine("Jegyzetek:");
             foreach (var note in notes) text.AppendLine("- " + note);
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            Directory.CreateDirectory(AppSettings.Dir);
             File.WriteAllText(FilePath, text.ToString());
         }
         catch { }

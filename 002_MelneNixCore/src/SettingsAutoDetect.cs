@@ -257,6 +257,7 @@ public static class GameSettingsDetector
     {
         var stem = Path.GetFileNameWithoutExtension(exe);
         var rockstar = Path.Combine(roots.Documents, "Rockstar Games");
+        var (gameKey, stemKey) = (Norm(game), Norm(stem));
         (IEnumerable<string> files, Func<string, DetectedSettings?> parse) place = stem.ToLowerInvariant() switch
         {
             "cs2" => (Dirs(Path.Combine(roots.Steam, "userdata"))
@@ -265,7 +266,7 @@ public static class GameSettingsDetector
                                 text => SettingsParsers.ParseCyberpunk(text, out _)),
             "gta5" => ([Path.Combine(rockstar, "GTA V", "settings.xml")], SettingsParsers.ParseRockstar),
             "rdr2" => ([Path.Combine(rockstar, "Red Dead Redemption 2", "Settings", "system.xml")], SettingsParsers.ParseRockstar),
-            _ => (Dirs(roots.LocalAppData).Where(d => Matches(Path.GetFileName(d), game, stem))
+            _ => (Dirs(roots.LocalAppData).Where(d => Matches(Path.GetFileName(d), gameKey, stemKey))
                       .SelectMany(d => new[] { "Windows", "WindowsClient", "WindowsNoEditor" }
                           .Select(p => Path.Combine(d, "Saved", "Config", p, "GameUserSettings.ini"))),
                   SettingsParsers.ParseUnreal),
@@ -282,13 +283,14 @@ public static class GameSettingsDetector
 
     /// <summary>
     /// An Unreal project folder matches when its name, without a trailing "Game", starts the
-    /// game's name or the exe's stem: FortniteGame fits FortniteClient-Win64-Shipping.
+    /// game's name or the exe's stem (both already through Norm): FortniteGame fits
+    /// FortniteClient-Win64-Shipping.
     /// </summary>
-    static bool Matches(string folder, string game, string stem)
+    static bool Matches(string folder, string gameKey, string stemKey)
     {
         var key = Norm(folder);
         if (key.EndsWith("game")) key = key[..^4];
-        return key.Length > 0 && (Norm(game).StartsWith(key) || Norm(stem).StartsWith(key));
+        return key.Length > 0 && (gameKey.StartsWith(key) || stemKey.StartsWith(key));
     }
 
     static string[] Dirs(string path) => Directory.Exists(path) ? Directory.GetDirectories(path) : [];

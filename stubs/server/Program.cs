@@ -16,6 +16,7 @@ var pairings = new ConcurrentDictionary<string, Pairing>();
 var accounts = new ConcurrentDictionary<string, string>();   // token → device name
 var uploads = new ConcurrentDictionary<string, MeasurementUpload>();
 JsonElement? live = null;
+const string Becenev = "Pilóta";   // the stood-in sign-in gives every account this nickname
 
 string? Account(HttpRequest request)
 {
@@ -49,12 +50,12 @@ app.MapPost("/api/app/parositas/allapot", (PairingPoll r) =>
 {
     if (Open(r.Kod) is not { } p || p.Titok != r.Titok) return Results.NotFound();
     return Results.Ok(p.Token == null ? new { kesz = false, token = (string?)null, becenev = (string?)null }
-                                      : new { kesz = true, token = (string?)p.Token, becenev = (string?)"Pilóta" });
+                                      : new { kesz = true, token = (string?)p.Token, becenev = (string?)Becenev });
 });
 
 app.MapGet("/api/app/en", (HttpRequest request) =>
     Account(request) is { } token
-        ? Results.Ok(new { becenev = "Pilóta", nev = accounts[token], szint = (string?)null, admin = false })
+        ? Results.Ok(new { becenev = Becenev, nev = accounts[token], szint = (string?)null, admin = false })
         : Results.Unauthorized());
 
 app.MapPost("/api/app/meres", (HttpRequest request, MeasurementUpload m) =>
@@ -62,7 +63,7 @@ app.MapPost("/api/app/meres", (HttpRequest request, MeasurementUpload m) =>
     if (Account(request) == null) return Results.Unauthorized();
     var hiba = string.IsNullOrWhiteSpace(m.Jatek) ? "Hiányzik a játék neve."
         : !(m.AtlagFps > 0 && m.Low1Fps > 0 && m.Low01Fps > 0) ? "Az FPS-értékeknek pozitívnak kell lenniük."
-        : m.IdotartamMp < 20 ? "A mérés legalább 20 másodperces legyen."
+        : m.IdotartamMp < MeasurementResult.MinSeconds ? $"A mérés legalább {MeasurementResult.MinSeconds} másodperces legyen."
         : !Regex.IsMatch(m.Felbontas, @"^\d{3,5}x\d{3,5}$") ? "A felbontás alakja például 2560x1440."
         : null;
     if (hiba != null) return Results.BadRequest(new { ok = false, hiba });
