@@ -1,7 +1,8 @@
 /*
  * Starts the program: one instance only. The first start owns a named wait handle and opens the
  * main window, which handles --background itself; a later start sets that handle, so the running
- * instance comes forward, and exits without a window.
+ * instance comes forward, and exits without a window. A plain start that may not open the handle
+ * of a copy running as administrator exits the same way, without signalling it.
  */
 using System.Threading;
 using System.Windows;
@@ -16,10 +17,13 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "MelneNix.Megjelenites", out var created);
+        EventWaitHandle? signal = null;
+        bool created;
+        try { signal = new EventWaitHandle(false, EventResetMode.AutoReset, "MelneNix.Megjelenites", out created); }
+        catch (UnauthorizedAccessException) { created = false; }
         if (!created)
         {
-            signal.Set();
+            signal?.Set();
             Shutdown();
             return;
         }
