@@ -84,11 +84,13 @@ public sealed class ApiClient
     public async Task<UploadResult> UploadAsync(MeasurementUpload m, CancellationToken ct = default)
     {
         using var res = await _http.SendAsync(Req(HttpMethod.Post, "api/app/meres", m), ct);
-        // The body is parsed whatever the status; only an empty body or a null result is
+        // The body is parsed whatever the status; an empty or non-JSON body or a null result is
         // replaced, with a message such as "HTTP 500".
         var body = await res.Content.ReadAsStringAsync(ct);
-        return (string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<UploadResult>(body, JsonSerializerOptions.Web))
-               ?? new UploadResult(false, null, null, $"HTTP {(int)res.StatusCode}", null);
+        UploadResult? result = null;
+        try { if (!string.IsNullOrWhiteSpace(body)) result = JsonSerializer.Deserialize<UploadResult>(body, JsonSerializerOptions.Web); }
+        catch (JsonException) { }
+        return result ?? new UploadResult(false, null, null, $"HTTP {(int)res.StatusCode}", null);
     }
 
     /// <summary>Élő gép-monitor minta. Hálózati hiba vagy sikertelen HTTP-válasz → false.</summary>

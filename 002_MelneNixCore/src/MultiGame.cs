@@ -228,7 +228,11 @@ public sealed class MeasurementStore
     /// <summary>Newest first - the only order anything here reads them in.</summary>
     public List<SavedMeasurement> Load()
     {
-        var list = Read();
+        List<SavedMeasurement> list;
+        // A file that can be neither read nor set aside shows as empty; only changes fail on it.
+        try { list = Read(); }
+        catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException or UnauthorizedAccessException)
+        { list = new List<SavedMeasurement>(); }
         // Add appends, so the file holds records oldest first. Reversing the list gives newest
         // first.
         list.Reverse();
@@ -287,7 +291,9 @@ public sealed class MeasurementStore
             // A file that cannot be read back must not take the one copy with it: set it aside.
             try { File.Move(_path, _path + ".bad", overwrite: true); } catch { }
             // After a failed read the next Write starts a new file, and a later failure replaces
-            // the earlier .bad copy. Errors during the rename are ignored.
+            // the earlier .bad copy. If the rename failed too, the file may be intact, so the
+            // error goes to the caller and no Write replaces it.
+            if (File.Exists(_path)) throw;
             return new List<SavedMeasurement>();
         }
     }

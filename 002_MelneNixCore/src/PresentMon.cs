@@ -134,6 +134,8 @@ public sealed class PresentMonRunner : IDisposable
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
             CreateNoWindow = true
         };
+        // A process that ended on its own is released before the next one takes its place.
+        _proc?.Dispose();
         _proc = new Process { StartInfo = si, EnableRaisingEvents = true };
         // These callbacks run on a thread-pool thread, so Frame handlers are not called on the
         // thread that called Start.
@@ -141,7 +143,10 @@ public sealed class PresentMonRunner : IDisposable
         _proc.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) Error?.Invoke(e.Data!); };
         // Exited is raised only because EnableRaisingEvents is set above.
         _proc.Exited += (_, _) => Error?.Invoke("A PresentMon leállt.");
-        _proc.Start();
+        // A process that cannot be started is not kept, so Running reads false and Start can
+        // be called again.
+        try { _proc.Start(); }
+        catch (System.ComponentModel.Win32Exception) { _proc.Dispose(); _proc = null; return; }
         // Asynchronous reads may only begin after Start; each callback carries one line, which is
         // the unit Parse expects.
         _proc.BeginOutputReadLine();

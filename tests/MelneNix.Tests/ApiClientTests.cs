@@ -62,7 +62,8 @@ public class ApiClientTests
     public async Task Upload_sends_the_wire_names_and_reports_failures()
     {
         var server = new Server((HttpStatusCode.OK, """{"ok":true,"id":"m1","kozzetetel":"2026-12-20T08:30:00Z"}"""),
-                                (HttpStatusCode.InternalServerError, null));
+                                (HttpStatusCode.InternalServerError, null),
+                                (HttpStatusCode.BadGateway, "<html>Bad Gateway</html>"));
         var api = Client(server, "tk");
         var upload = new MeasurementUpload { AtlagFps = 120.5, Jatek = "Játék", Felbontas = "2560x1440", Gep = new MachineInfo { Nev = "GEP" } };
         var ok = await api.UploadAsync(upload);
@@ -77,6 +78,8 @@ public class ApiClientTests
 
         var failed = await api.UploadAsync(upload);
         Assert.Equal((false, "HTTP 500"), (failed.Ok, failed.Hiba));
+        var notJson = await api.UploadAsync(upload);
+        Assert.Equal((false, "HTTP 502"), (notJson.Ok, notJson.Hiba));
     }
 
     [Fact]

@@ -56,6 +56,12 @@ public class PresentMonPipelineTests
         Assert.StartsWith("Nem található a PresentMon", Assert.Single(errors));
         Assert.False(pm.Running);
 
+        // A file that is there but cannot be started leaves the runner stopped, ready to start again.
+        var notRunnable = Path.GetTempFileName();
+        pm.Start(notRunnable);
+        Assert.False(pm.Running);
+        File.Delete(notRunnable);
+
         Environment.SetEnvironmentVariable("PRESENTMON_FRAMES", "3");
         pm.Start(StandIn());
         await Until(() => { lock (errors) return errors.Contains("A PresentMon leállt."); });

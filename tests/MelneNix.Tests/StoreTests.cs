@@ -1,6 +1,6 @@
 /*
  * The saved measurements: MeasurementStore as MainWindow uses it (save, load newest first, mark
- * uploaded, remove), with the detected settings kept beside the result, and a damaged file.
+ * uploaded, remove), with the detected settings kept beside the result, a damaged file and a locked one.
  */
 using MelneNix.Core;
 
@@ -53,5 +53,20 @@ public sealed class StoreTests : IDisposable
         Assert.True(File.Exists(FilePath + ".bad"));
         store.Add(Saved("Új"));
         Assert.Single(store.Load());
+    }
+
+    [Fact]
+    public void A_file_that_can_be_neither_read_nor_set_aside_is_not_overwritten()
+    {
+        var store = new MeasurementStore(FilePath);
+        store.Add(Saved("Régi"));
+        var before = File.ReadAllText(FilePath);
+        Directory.CreateDirectory(Path.Combine(FilePath + ".bad", "foglalt"));
+        using (new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Empty(store.Load());
+            Assert.ThrowsAny<IOException>(() => store.Add(Saved("Új")));
+        }
+        Assert.Equal(before, File.ReadAllText(FilePath));
     }
 }
