@@ -805,11 +805,13 @@ public partial class MainWindow : Window
         else
         {
             // Captured before Stop, while the telemetry still reflects the adapter the game used.
-            _lastGpuName = _telemetry?.PrimaryName ?? "";
-            // A null result leaves the previous result card as it was.
-            _last = _session.Stop();
+            var gpuName = _telemetry?.PrimaryName ?? "";
+            // A null result leaves the previous result card, its result and GPU name as they were.
+            var result = _session.Stop();
             RecordButton.Content = "● Mérés indítása  (Ctrl+Shift+R)";
-            if (_last == null) return;
+            if (result == null) return;
+            _last = result;
+            _lastGpuName = gpuName;
 
             // Order matters: Detect fills _info, SaveCurrent resets _lastId and _lastSent, and
             // only then ShowResult reads them.
@@ -1148,28 +1150,33 @@ public partial class MainWindow : Window
                 "ZaltaRio Bench");
             return;
         }
+        // The run, its details and id are taken now: a hotkey can record a newer one while the
+        // dialog is open, and the answers belong to this one.
         var sentId = _lastId;       // közben újabb mérés is jöhet
+        var last = _last;
+        var info = _info;
+        var gpuName = _lastGpuName;
         // The dialog gets the result, the detected info and the default for scheduled publishing.
-        var win = new UploadWindow(_last, _info, _settings.SchedulePublish) { Owner = this };
+        var win = new UploadWindow(last, info, _settings.SchedulePublish) { Owner = this };
         // A cancelled dialog sends nothing.
         if (win.ShowDialog() != true) return;
         var upload = win.Result;
         // The machine data carry the user's renames, the same as shown in the app.
         upload.Gep = _settings.Names.Apply(_machine);
-        if (!string.IsNullOrEmpty(_lastGpuName) && !SameGpu(_lastGpuName, _machine.Gpu))
-            upload.Gep.Gpu = _lastGpuName;      // a mérés alatt ténylegesen mért kártya
-        upload.Exe = _last.Exe;
-        upload.AtlagFps = Math.Round(_last.AverageFps, 1);
-        upload.Low1Fps = Math.Round(_last.Low1Fps, 1);
-        upload.Low01Fps = Math.Round(_last.Low01Fps, 1);
+        if (!string.IsNullOrEmpty(gpuName) && !SameGpu(gpuName, _machine.Gpu))
+            upload.Gep.Gpu = gpuName;      // a mérés alatt ténylegesen mért kártya
+        upload.Exe = last.Exe;
+        upload.AtlagFps = Math.Round(last.AverageFps, 1);
+        upload.Low1Fps = Math.Round(last.Low1Fps, 1);
+        upload.Low01Fps = Math.Round(last.Low01Fps, 1);
         // ISO 8601 round-trip format in UTC; "" when the start time is unknown.
-        upload.MeresIdopont = _last.Started?.ToUniversalTime().ToString("o") ?? "";
-        upload.JatekVerzio = _info.GameVersion ?? "";
-        upload.IdotartamMp = Math.Round(_last.DurationSeconds);
-        upload.GpuTerheles = _last.GpuLoad;
-        upload.CpuTerheles = _last.CpuLoad;
-        upload.VramGb = Fmt.RoundGb(_last.VramGb);
-        upload.FrametimeHisztogram = _last.Histogram;
+        upload.MeresIdopont = last.Started?.ToUniversalTime().ToString("o") ?? "";
+        upload.JatekVerzio = info.GameVersion ?? "";
+        upload.IdotartamMp = Math.Round(last.DurationSeconds);
+        upload.GpuTerheles = last.GpuLoad;
+        upload.CpuTerheles = last.CpuLoad;
+        upload.VramGb = Fmt.RoundGb(last.VramGb);
+        upload.FrametimeHisztogram = last.Histogram;
         // Disabled during the request; it stays disabled only after a successful upload.
         UploadButton.IsEnabled = false;
         try
@@ -1298,10 +1305,11 @@ public partial class MainWindow : Window
         // Cancelling the previous source ends its polling loop through the
         // OperationCanceledException path.
         _pairCts?.Cancel();                       // egyszerre csak egy párosítás
-        _pairCts = new CancellationTokenSource();
+        // This loop keeps its own source, so a later click's new one cannot take its place.
+        var cts = _pairCts = new CancellationTokenSource();
         try
         {
-            var started = await _api.StartPairingAsync(Environment.MachineName, _pairCts.Token);
+            var started = await _api.StartPairingAsync(Environment.MachineName, cts.Token);
             // The code is shown in two groups, for example "QWE789" as "QWE 789".
             PairCode.Text = started.Kod[..3] + " " + started.Kod[3..];
             PairCode.Visibility = PairHelp.Visibility = Visibility.Visible;
@@ -1316,10 +1324,10 @@ public partial class MainWindow : Window
             // The server's expiry sets the deadline. With 2.5 s polls, an expiry of 300 s means
             // about 120 polls.
             var until = DateTime.Now.AddSeconds(started.LejarMp);
-            while (DateTime.Now < until && !_pairCts.IsCancellationRequested)
+            while (DateTime.Now < until && !cts.IsCancellationRequested)
             {
-                await Task.Delay(2500, _pairCts.Token);
-                var state = await _api.PollPairingAsync(started, _pairCts.Token);
+                await Task.Delay(2500, cts.Token);
+                var state = await _api.PollPairingAsync(started, cts.Token);
                 // A token counts only when the state is done; it is kept in memory and in storage.
                 if (state.Kesz && state.Token != null)
                 {

@@ -509,7 +509,7 @@ public partial class OverlayEditorWindow : Window
         widget.Visible = check.IsChecked == true;
         // A widget that has just been shown becomes the selection, so the size and colour controls
         // act on it.
-        if (widget.Visible) _selected = kind;
+        if (widget.Visible) Select(kind);
         if (widget.Visible && kind == "graph") PlaceGraph();
         Rebuild();
         UpdateCoreLabel();

@@ -305,7 +305,8 @@ public sealed class Telemetry : IDisposable
     {
         if (_threads is not null)
             foreach (var t in _threads) { t?.util.Dispose(); t?.freq.Dispose(); t?.perf.Dispose(); }
-        _cpu?.Dispose(); _cpuFreq?.Dispose(); _cpuPerf?.Dispose(); _nvml.Dispose(); _amd?.Dispose();
+        _cpu?.Dispose(); _cpuFreq?.Dispose(); _cpuPerf?.Dispose(); _cpuPower?.Dispose(); _nvml.Dispose(); _amd?.Dispose();
+        foreach (var z in _zones) z.Dispose();
         foreach (var e in _eng) e.C.Dispose();
         foreach (var m in _mem) m.C.Dispose();
     }

@@ -149,9 +149,10 @@ public partial class UploadWindow : Window
         Result.Nyilvanos = Public.IsChecked == true;
         var s = _info.Settings;
         // Marked "fajl" only when a file resolution exists, matches the entry, and the preset
-        // matches or none was detected. Upscaler and frame gen edits do not affect this.
+        // matches in any letter case, as Select matched it, or none was detected. Upscaler and
+        // frame gen edits do not affect this.
         Result.BeallitasForras = (s?.Resolution != null && Result.Felbontas == s.Resolution
-            && (s.Preset == null || Result.Beallitas == s.Preset))
+            && (s.Preset == null || string.Equals(Result.Beallitas, s.Preset, StringComparison.OrdinalIgnoreCase)))
             ? "fajl" : "kezi";
         Result.Modulok = _info.Modules;
         DialogResult = true;

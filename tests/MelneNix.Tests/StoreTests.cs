@@ -1,6 +1,7 @@
 /*
  * The saved measurements: MeasurementStore as MainWindow uses it (save, load newest first, mark
- * uploaded, remove), with the detected settings kept beside the result, a damaged file and a locked one.
+ * uploaded, remove), with the detected settings kept beside the result, a damaged file and a
+ * locked one.
  */
 using MelneNix.Core;
 
