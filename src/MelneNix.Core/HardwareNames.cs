@@ -5,7 +5,6 @@
  * an empty string when nothing matches, and the string-based methods treat null input as empty.
  */
 using System.Text.RegularExpressions;
-using MelneNix.Core;
 
 namespace MelneNix.Core;
 

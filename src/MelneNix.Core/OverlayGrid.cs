@@ -16,8 +16,8 @@ public static class OverlayGrid
     {
         // Largest start that keeps the widget inside the area; it is 0 when size exceeds max.
         var hi = Math.Max(0, max - size);
-        double? snapX = null;
-        double? snapVx = null;
+        double? snapped = null;
+        double? snapGuide = null;
         var best = tolerance;
 
         foreach (var guide in guides)
@@ -32,13 +32,13 @@ public static class OverlayGrid
                 if (dist <= best && target >= 0 && target <= hi)
                 {
                     best = dist;
-                    snapX = target;
-                    snapVx = guide;
+                    snapped = target;
+                    snapGuide = guide;
                 }
             }
         }
 
-        if (snapX is { } a) return (a, snapVx);
+        if (snapped is { } a) return (a, snapGuide);
         // Math.Round sends halves to even: with step 20, 70 becomes 80 but 50 becomes 40.
         if (step > 0) pos = Math.Round(pos / step) * step;
         return (Math.Min(Math.Max(0, pos), hi), null);

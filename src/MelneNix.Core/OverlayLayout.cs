@@ -78,18 +78,18 @@ public sealed class OverlayLayout
         var group = OverlayKinds.GroupOf(kind);
         // When the group is locked, hidden members move too, so they keep their place relative to
         // the group when they are shown again.
-        var group_members = Locked.Contains(group)
+        var groupMembers = Locked.Contains(group)
             ? Widgets.Where(w => OverlayKinds.GroupOf(w.Kind) == group).ToList()
             : [self];
         // The allowed range comes only from visible members plus the dragged widget, so hidden
         // members never limit the move. For example, if the visible X values span 0.1 to 0.8, a dx
         // of 0.5 is cut to 0.2.
-        var live = group_members.Where(w => w.Visible || ReferenceEquals(w, self)).ToList();
+        var live = groupMembers.Where(w => w.Visible || ReferenceEquals(w, self)).ToList();
         dx = Clamp(dx, -live.Min(w => w.X), 1 - live.Max(w => w.X));
         dy = Clamp(dy, -live.Min(w => w.Y), 1 - live.Max(w => w.Y));
         // Hidden members that start outside the visible span are clamped one by one, so they can
         // end up squeezed against an edge.
-        foreach (var member in group_members) { member.X = Clamp(member.X + dx, 0, 1); member.Y = Clamp(member.Y + dy, 0, 1); }
+        foreach (var member in groupMembers) { member.X = Clamp(member.X + dx, 0, 1); member.Y = Clamp(member.Y + dy, 0, 1); }
     }
 
     /// <summary>Widget vagy zárolt csoport skálázása egységben (téglalap-méret aránya szabad: a szöveg töri magát).</summary>
@@ -110,9 +110,9 @@ public sealed class OverlayLayout
             return;
         }
         // A csoport közös skálaaránya: minden tag a 0.6-2.5 korláton belül marad, a többi skálázódik vele együtt.
-        var ref_x = live.Min(w => w.X);
-        var ref_y = live.Min(w => w.Y);
-        var normalized_height = Math.Max(450, screenHeight);
+        var refX = live.Min(w => w.X);
+        var refY = live.Min(w => w.Y);
+        var normalizedHeight = Math.Max(450, screenHeight);
         var ratio = size / self.Size;
         // The ratio is narrowed so that no member leaves the 0.6–2.5 range. For example, with self
         // at size 1.0 and another member at 2.0, a request of 2.5 gives a ratio of 2.5, which is
@@ -125,14 +125,14 @@ public sealed class OverlayLayout
         // Függőlegesen is maradjanak bent a kártyák.
         if (ratio > 1)
             foreach (var card in live.Where(m => OverlayKinds.IsCard(m.Kind)))
-                ratio = Math.Max(1, Math.Min(ratio, (1 - ref_y) / (card.Y - ref_y + OverlayKinds.CardHeight(card.Kind) * card.Size / normalized_height)));
+                ratio = Math.Max(1, Math.Min(ratio, (1 - refY) / (card.Y - refY + OverlayKinds.CardHeight(card.Kind) * card.Size / normalizedHeight)));
         foreach (var member in live)
         {
             // Positions are scaled from the anchor and then clamped, so a member pushed past an
             // edge sticks to that edge.
             member.Size = Clamp(member.Size * ratio, MinSize, MaxSize);
-            member.X = Clamp(ref_x + (member.X - ref_x) * ratio, 0, 1);
-            member.Y = Clamp(ref_y + (member.Y - ref_y) * ratio, 0, 1);
+            member.X = Clamp(refX + (member.X - refX) * ratio, 0, 1);
+            member.Y = Clamp(refY + (member.Y - refY) * ratio, 0, 1);
         }
     }
 
@@ -142,7 +142,7 @@ public sealed class OverlayLayout
     /// </summary>
     public void ShowCores(int count, double screenHeight, double rowHeight = 24)
     {
-        var normalized_height = Math.Max(450, screenHeight);
+        var normalizedHeight = Math.Max(450, screenHeight);
         // Visible CPU-group widgets that are not core rows decide where the core list starts. That
         // point is the leftmost one's X and one row below the lowest one.
         var previous = Widgets.Where(w => w.Visible && OverlayKinds.GroupOf(w.Kind) == "cpu" && OverlayKinds.CoreNumber(w.Kind) == 0).ToList();
@@ -151,32 +151,32 @@ public sealed class OverlayLayout
         // If no such widget is visible, core 1's saved position is used instead, and failing that
         // a fixed spot at 0.008, 0.3.
         var x = anchor?.X ?? (first?.X ?? 0.008);
-        var top = anchor != null ? previous.Max(w => w.Y) + rowHeight / normalized_height : (first?.Y ?? 0.3);
+        var top = anchor != null ? previous.Max(w => w.Y) + rowHeight / normalizedHeight : (first?.Y ?? 0.3);
         // The change in visible core rows sets the shift. For example, going from 4 to 8 cores at
         // 1080 px high moves widgets down by 4·24/1080 ≈ 0.089, and a negative change moves them
         // up.
-        var previous_widget_count = Widgets.Count(w => w.Visible && OverlayKinds.CoreNumber(w.Kind) > 0);
-        var shift = (count - previous_widget_count) * rowHeight / normalized_height;
+        var previousCoreCount = Widgets.Count(w => w.Visible && OverlayKinds.CoreNumber(w.Kind) > 0);
+        var shift = (count - previousCoreCount) * rowHeight / normalizedHeight;
         // Only visible non-core widgets at or below the start row (with 0.001 tolerance) and
         // within 0.4 horizontally of the list are shifted.
         foreach (var w in Widgets.Where(w => w.Visible && OverlayKinds.CoreNumber(w.Kind) == 0 && w.Y >= top - 0.001 && Math.Abs(w.X - x) < 0.4))
             w.Y = Clamp(w.Y + shift, 0, 1);
         // The shift above was already worked out from the original start, and here the start is
         // moved up so the last row stays on screen, but never above 0.
-        if (top + count * rowHeight / normalized_height > 1)
-            top = Math.Max(0, 1 - count * rowHeight / normalized_height);
-        for (var i = 1; i <= 24; i++)
+        if (top + count * rowHeight / normalizedHeight > 1)
+            top = Math.Max(0, 1 - count * rowHeight / normalizedHeight);
+        for (var i = 1; i <= OverlayKinds.MaxCores; i++)
         {
             var widget = Get(OverlayKinds.Core(i));
             if (widget is null) continue;
             // Cores that were already visible keep their current position. Only newly shown ones
             // are placed, for example core 3 at a start of 0.3 goes to 0.3 + 2·24/1080 ≈ 0.344.
             // Cores above count are hidden.
-            var just_shown = i <= count && !widget.Visible;
+            var justShown = i <= count && !widget.Visible;
             widget.Visible = i <= count;
-            if (!just_shown) continue;
+            if (!justShown) continue;
             widget.X = x;
-            widget.Y = Clamp(top + (i - 1) * rowHeight / normalized_height, 0, 1);
+            widget.Y = Clamp(top + (i - 1) * rowHeight / normalizedHeight, 0, 1);
         }
     }
 
@@ -192,15 +192,15 @@ public sealed class OverlayLayout
     public static OverlayLayout Default()
     {
         var l = new OverlayLayout();
-        var fps_y = 0.012;
+        var y = 0.012;
         // The first eight kinds are stacked on the left, and fps takes a taller step of 0.062. The
         // recording indicator sits beside them and does not move y. Of these, only vram starts
         // hidden.
         foreach (var kind in OverlayKinds.All.Take(8))
         {
-            var is_rec = kind == "rec";
-            l.Widgets.Add(new OverlayWidget { Kind = kind, X = is_rec ? 0.085 : 0.008, Y = is_rec ? 0.020 : fps_y, Visible = kind != "vram" });
-            if (!is_rec) fps_y += kind == "fps" ? 0.062 : 0.034;
+            var isRec = kind == "rec";
+            l.Widgets.Add(new OverlayWidget { Kind = kind, X = isRec ? 0.085 : 0.008, Y = isRec ? 0.020 : y, Visible = kind != "vram" });
+            if (!isRec) y += kind == "fps" ? 0.062 : 0.034;
         }
         // The hardware and core columns are 0.16 apart and start hidden. They still give Normalize
         // a position to use when one of these kinds is missing from a loaded layout.
@@ -208,7 +208,7 @@ public sealed class OverlayLayout
         AddColumn(l, 0.27, ["cpu_name", "cpu_temp", "cpu_clock", "cpu_power", "ram"], false);
         AddColumn(l, 0.43, Gpu2Kinds, false);
         l.Widgets.Add(new OverlayWidget { Kind = "graph", X = 0.008, Y = 0.076, Visible = false });
-        AddColumn(l, 0.59, Enumerable.Range(1, 24).Select(OverlayKinds.Core).ToArray(), false);
+        AddColumn(l, 0.59, Enumerable.Range(1, OverlayKinds.MaxCores).Select(OverlayKinds.Core).ToArray(), false);
         // Every card starts hidden at the top left, and CardPreset and ForPlan depend on finding
         // them here.
         foreach (var kind in OverlayKinds.Cards) l.Widgets.Add(new OverlayWidget { Kind = kind, X = 0.008, Y = 0.012, Visible = false });
@@ -319,32 +319,32 @@ public sealed class OverlayLayout
         var l = new OverlayLayout { Opacity = opacity };
         l.Locked = OverlayKinds.Groups.Select(g => g.Group).ToList();
         // Takes pixel coordinates at this screen size and turns them into normalized ones.
-        void fw(string kind, double x, double y, string color = "", bool valueOnly = true, double size = 1)
+        void Place(string kind, double x, double y, string color = "", bool valueOnly = true, double size = 1)
             => l.Widgets.Add(new OverlayWidget { Kind = kind, X = x / w, Y = y / h, Color = color, ValueOnly = valueOnly, Size = size });
-        fw("fps", 10, 10, valueOnly: false, size: 1.4);
-        fw("rec", 180, 20, valueOnly: false);
-        fw("graph", 10, 80, "turkiz");
-        fw("frametime", 10, 150, "turkiz");
-        fw("low1", 100, 150, "turkiz", false);
-        fw("gpu_name", 10, 190, "narancs", size: 1.2);
-        fw("gpu", 220, 190, "zold");
-        fw("gpu_temp", 300, 190, "zold");
-        fw("gpu_clock", 390, 190, "feher");
-        fw("gpu_power", 500, 190, "feher");
-        fw("cpu_name", 10, 220, "sarga", size: 1.2);
-        fw("cpu", 220, 220, "zold");
-        fw("cpu_temp", 300, 220, "zold");
-        fw("cpu_clock", 390, 220, "feher");
-        fw("cpu_power", 500, 220, "feher");
-        fw("ram", 10, 250, "kek", false);
-        fw("vram", 10, 280, "lila", false);
+        Place("fps", 10, 10, valueOnly: false, size: 1.4);
+        Place("rec", 180, 20, valueOnly: false);
+        Place("graph", 10, 80, "turkiz");
+        Place("frametime", 10, 150, "turkiz");
+        Place("low1", 100, 150, "turkiz", false);
+        Place("gpu_name", 10, 190, "narancs", size: 1.2);
+        Place("gpu", 220, 190, "zold");
+        Place("gpu_temp", 300, 190, "zold");
+        Place("gpu_clock", 390, 190, "feher");
+        Place("gpu_power", 500, 190, "feher");
+        Place("cpu_name", 10, 220, "sarga", size: 1.2);
+        Place("cpu", 220, 220, "zold");
+        Place("cpu_temp", 300, 220, "zold");
+        Place("cpu_clock", 390, 220, "feher");
+        Place("cpu_power", 500, 220, "feher");
+        Place("ram", 10, 250, "kek", false);
+        Place("vram", 10, 280, "lila", false);
         // Holds the kinds already placed. Every other Default widget is added hidden, so each kind
         // appears once before Normalize sorts them.
-        var unused = new HashSet<string>(l.Widgets.Select(x => x.Kind));
-        foreach (var w2 in Default().Widgets.Where(w2 => !unused.Contains(w2.Kind)))
+        var placed = new HashSet<string>(l.Widgets.Select(x => x.Kind));
+        foreach (var rest in Default().Widgets.Where(d => !placed.Contains(d.Kind)))
         {
-            w2.Visible = false;
-            l.Widgets.Add(w2);
+            rest.Visible = false;
+            l.Widgets.Add(rest);
         }
         return l.Normalize();
     }
@@ -379,10 +379,10 @@ public sealed class OverlayLayout
         Opacity = Clamp(double.IsFinite(Opacity) ? Opacity : 0.75, MinOpacity, MaxOpacity);
         // A grid step that is not one of the allowed steps falls back to 20.
         if (!OverlayGrid.Steps.Contains(GridStep)) GridStep = 20;
-        var known_groups = OverlayKinds.Groups.Select(g => g.Group).ToList();
+        var knownGroups = OverlayKinds.Groups.Select(g => g.Group).ToList();
         // Unknown group names and duplicates are removed from both group lists.
-        Locked = (Locked ?? []).Where(known_groups.Contains).Distinct().ToList();
-        Framed = (Framed ?? []).Where(known_groups.Contains).Distinct().ToList();
+        Locked = (Locked ?? []).Where(knownGroups.Contains).Distinct().ToList();
+        Framed = (Framed ?? []).Where(knownGroups.Contains).Distinct().ToList();
         return this;
     }
 
@@ -430,10 +430,10 @@ public sealed class OverlayLayout
         var clone = Clone();
         if (subscriber) return clone;
         // Paid widgets are only hidden, so their positions survive until the user subscribes.
-        var had_paid = clone.Widgets.Any(w => w.Visible && !OverlayKinds.IsFree(w.Kind));
+        var hadPaid = clone.Widgets.Any(w => w.Visible && !OverlayKinds.IsFree(w.Kind));
         foreach (var w in clone.Widgets)
             if (!OverlayKinds.IsFree(w.Kind)) w.Visible = false;
-        if (had_paid)
+        if (hadPaid)
         {
             // If hiding them left nothing visible but the recording indicator, the simple card is
             // shown at the top left so the overlay is not empty.
@@ -475,7 +475,7 @@ public sealed class OverlayLayout
         {
             // Null, blank, the JSON literal null, and any deserialization exception all produce
             // Default. Everything else passes through Normalize.
-            return (string.IsNullOrWhiteSpace(json) ? null : System.Text.Json.JsonSerializer.Deserialize<OverlayLayout>(json!))?.Normalize() ?? Default();
+            return (string.IsNullOrWhiteSpace(json) ? null : System.Text.Json.JsonSerializer.Deserialize<OverlayLayout>(json))?.Normalize() ?? Default();
         }
         catch { return Default(); }
     }
