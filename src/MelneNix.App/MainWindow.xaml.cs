@@ -36,9 +36,7 @@ public partial class MainWindow : Window
     /// initializers run before the constructor body, so LoadSaved can read this store there.
     /// </summary>
     private readonly MeasurementStore _store =
-        new(System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "MelneNix", "meresek.json"));
+        new(System.IO.Path.Combine(AppSettings.Dir, "meresek.json"));
     /// <summary>
     /// Repeats the update check every three hours; the first check runs directly from StartAsync,
     /// so this timer only covers long sessions.
@@ -175,7 +173,7 @@ public partial class MainWindow : Window
     /// Whole-session figures, refreshed about once a second and shown on the overlay only while a
     /// game runs.
     /// </summary>
-    private (double? fps1, double? fpsLow) _summary;
+    private (double? fps, double? low1) _summary;
     /// <summary>
     /// Last telemetry sample (GPU and CPU load as percentages, VRAM in GB). Every tick reuses it
     /// until the next per-second sample.
@@ -302,9 +300,7 @@ public partial class MainWindow : Window
         {
             // Without a catalog the tracker still follows games, but only the catch message tells
             // the user the server was unreachable.
-            var tracker = _session.Tracker;
-            var catalog = await _api.GamesAsync();
-            tracker.SetCatalog(catalog);
+            _session.Tracker.SetCatalog(await _api.GamesAsync());
         }
         catch
         {
@@ -390,7 +386,7 @@ public partial class MainWindow : Window
                 _tele.gpu, _tele.cpu, _tele.vram,
                 gameName, rec, _telemetry?.Hw,
                 GpuLabel(), _cpuName, exe == null ? null : _session.History.Snapshot(),
-                exe != null ? _summary.fps1 : null, exe != null ? _summary.fpsLow : null,
+                exe != null ? _summary.fps : null, exe != null ? _summary.low1 : null,
                 HardwareNames.RamKind(_settings.Names.Apply(_machine).Ram),
                 exe == _probed.exe ? _probed.preset : "",
                 exe == _probed.exe ? _probed.resolution : "",
@@ -771,7 +767,7 @@ public partial class MainWindow : Window
     /// Opens the server's live-view setup page in the default browser.
     /// </summary>
     private void LiveView_Click(object sender, RoutedEventArgs e) =>
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        Process.Start(new ProcessStartInfo
         {
             FileName = _settings.ServerUrl + "/elo/beallitas",
             UseShellExecute = true
@@ -889,7 +885,7 @@ public partial class MainWindow : Window
     {
         // The extra warning appears only for runs not yet uploaded.
         var warn = s.Uploaded ? "" : "\nEz a mérés még nincs beküldve, törlés után nem lehet elküldeni.";
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
                 $"Törlöd ezt a mérést? ({s.Result.Game}, {Math.Round(s.Result.AverageFps)} FPS){warn}",
                 "ZaltaRio Bench", MessageBoxButton.YesNo, MessageBoxImage.Question)
             != MessageBoxResult.Yes)
@@ -1146,7 +1142,7 @@ public partial class MainWindow : Window
         if (_last == null) return;
         if (_api.Token == null)
         {
-            System.Windows.MessageBox.Show("Előbb lépj be a fiókoddal (Belépés a fiókommal gomb).",
+            MessageBox.Show("Előbb lépj be a fiókoddal (Belépés a fiókommal gomb).",
                 "ZaltaRio Bench");
             return;
         }

@@ -277,7 +277,7 @@ public sealed class OverlayCard : Border
     {
         // Uses the same clamped-alpha backing as Create. With hit testing off, the mark takes no
         // mouse input, and clicks fall to whatever lies beneath it.
-        var mark = new Border
+        return new Border
         {
             Child = Brand(11),
             Background = new SolidColorBrush(Color.FromArgb((byte)Math.Round(Math.Clamp(opacity, 0, 1) * 255), 16, 16, 24)),
@@ -285,7 +285,6 @@ public sealed class OverlayCard : Border
             LayoutTransform = new ScaleTransform(scale, scale),
             IsHitTestVisible = false,
         };
-        return mark;
     }
 
     // -- Artwork ----------------------------------------------------------------------
@@ -566,11 +565,11 @@ public sealed class OverlayCard : Border
 
         // The die's facts beside the silhouette: clock, heat, draw, busiest core, count.
         var facts = new StackPanel { Width = 146, VerticalAlignment = VerticalAlignment.Center };
-        var art2 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 4, 8, 0) };
+        var artRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 4, 8, 0) };
         canvas.Margin = new Thickness(0, 0, 10, 0);
-        art2.Children.Add(canvas);
-        art2.Children.Add(facts);
-        body.Children.Add(art2);
+        artRow.Children.Add(canvas);
+        artRow.Children.Add(facts);
+        body.Children.Add(artRow);
         var clock = Row(facts, "ÓRAJEL", Dim);
         var temp = Row(facts, "HŐFOK", Dim);
         var power = Row(facts, "FOGYASZTÁS", Dim);
@@ -617,11 +616,11 @@ public sealed class OverlayCard : Border
         var (card, art) = GpuArt();
 
         var facts = new StackPanel { Width = 142, VerticalAlignment = VerticalAlignment.Center };
-        var art2 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(5, 8, 5, 0) };
+        var artRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(5, 8, 5, 0) };
         card.Margin = new Thickness(0, 0, 6, 0);
-        art2.Children.Add(card);
-        art2.Children.Add(facts);
-        body.Children.Add(art2);
+        artRow.Children.Add(card);
+        artRow.Children.Add(facts);
+        body.Children.Add(artRow);
         var core = Row(facts, "ÓRAJEL", Dim);
         var mem = Row(facts, "MEMÓRIA", Dim);
         var vram = Row(facts, "VRAM", Dim);
@@ -835,7 +834,7 @@ public sealed class OverlayCard : Border
         var big = Text(32, White, FontWeights.Black, TextAlignment.Center);
         inner.Children.Add(big);
 
-        (TextBlock model, TextBlock load, TextBlock pct) HwBlock()
+        (TextBlock model, TextBlock name, TextBlock pct) HwBlock()
         {
             // The full model name is trimmed with an ellipsis. The short name below it shrinks in
             // its Viewbox, up to 160 wide, so it never pushes into the load percentage.
@@ -905,13 +904,13 @@ public sealed class OverlayCard : Border
             gpu.model.Text = v.GpuName;
             // Appends the rounded VRAM total only when it is above zero, so a reading of 8 adds "
             // 8GB".
-            gpu.load.Text = HardwareNames.ShortGpu(v.GpuName) + (v.Hw?.VramTotalGb is > 0 and var gt ? $"  {Math.Round(gt)}GB" : "");
-            gpu.load.Foreground = accent;
+            gpu.name.Text = HardwareNames.ShortGpu(v.GpuName) + (v.Hw?.VramTotalGb is > 0 and var gt ? $"  {Math.Round(gt)}GB" : "");
+            gpu.name.Foreground = accent;
             gpu.pct.Text = v.Gpu is { } gp ? $"{Math.Round(gp)} %" : "–";
 
             cpu.model.Text = v.CpuName;
-            cpu.load.Text = HardwareNames.ShortCpu(v.CpuName);
-            cpu.load.Foreground = cpuAccent;
+            cpu.name.Text = HardwareNames.ShortCpu(v.CpuName);
+            cpu.name.Foreground = cpuAccent;
             cpu.pct.Text = v.Cpu is { } cp ? $"{Math.Round(cp)} %" : "–";
 
             // Below 65 °C, Heat gives White, and White is replaced with Yellow to match the other

@@ -23,21 +23,21 @@ namespace MelneNix.App;
 
 public partial class OverlayEditorWindow : Window
 {
-    private const double PW = 960;
+    private const double PreviewWidth = 960;
     /// <summary>
     /// Preview height in pixels, derived from the primary screen's aspect ratio in the constructor;
     /// a 1920x1080 screen gives 540.
     /// </summary>
-    private readonly double PH;
+    private readonly double PreviewHeight;
     /// <summary>
     /// Width of a 1080-high screen with the preview's aspect ratio, which card and table presets
-    /// are built against; with PH 540 this is 960*1080/540 = 1920.
+    /// are built against; with PreviewHeight 540 this is 960*1080/540 = 1920.
     /// </summary>
-    private double RefWidth => PW * 1080.0 / PH;
+    private double RefWidth => PreviewWidth * OverlayLayout.RefHeight / PreviewHeight;
     private readonly OverlayLayout _layout;
     /// <summary>
-    /// Layout-to-preview factor PH/1080, so a widget of size 1 and a grid step are both multiplied
-    /// by it before drawing; PH 540 gives 0.5.
+    /// Layout-to-preview factor PreviewHeight/1080, so a widget of size 1 and a grid step are both
+    /// multiplied by it before drawing; PreviewHeight 540 gives 0.5.
     /// </summary>
     private readonly double _scale;
     /// <summary>
@@ -109,10 +109,10 @@ public partial class OverlayEditorWindow : Window
         _layout = current.Clone().Normalize();
         // Both screen dimensions are floored at 1 to rule out division by zero; a 1280x1024 screen
         // gives round(960*1024/1280) = 768.
-        PH = Math.Round(PW * Math.Max(1, SystemParameters.PrimaryScreenHeight)
+        PreviewHeight = Math.Round(PreviewWidth * Math.Max(1, SystemParameters.PrimaryScreenHeight)
                             / Math.Max(1, SystemParameters.PrimaryScreenWidth));
-        _scale = PH / 1080.0;
-        Preview.Height = PH;
+        _scale = PreviewHeight / OverlayLayout.RefHeight;
+        Preview.Height = PreviewHeight;
         BuildColors();
         BuildGridChoice();
         foreach (var (group, title, members) in OverlayKinds.Groups)
@@ -169,8 +169,8 @@ public partial class OverlayEditorWindow : Window
         string? profile = _layout.Profile();
         foreach (var (button, name) in new (Button Button, string Name)[]
         {
-            (FpsOnlyButton, "csak_fps"), (SimpleButton, "egyszeru"),
-            (MediumButton, "kozepes"), (FullButton, "teljes"),
+            (FpsOnlyButton, OverlayLayout.PresetFpsOnly), (SimpleButton, OverlayLayout.CardsSimple),
+            (MediumButton, OverlayLayout.CardsMedium), (FullButton, OverlayLayout.CardsFull),
         })
             button.Style = (Style)FindResource(name == profile ? "LilaGomb" : "Gomb");
         CustomNotice.Visibility = profile is null ? Visibility.Visible : Visibility.Collapsed;
@@ -199,7 +199,7 @@ public partial class OverlayEditorWindow : Window
         // Falls back to 8 when no cores are detected and caps the result at 24; for example, 32
         // detected gives 24.
         int detected = CoreTopology.Masks().Count;
-        _coreCount = Math.Clamp(detected > 0 ? detected : 8, 1, 24);
+        _coreCount = Math.Clamp(detected > 0 ? detected : 8, 1, OverlayKinds.MaxCores);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 4) };
         row.Children.Add(new TextBlock
         {
@@ -237,7 +237,7 @@ public partial class OverlayEditorWindow : Window
     {
         // The count is clamped, so pressing minus at 0 stays at 0 and plus at the maximum stays at
         // _coreCount.
-        _layout.ShowCores(Math.Clamp(count, 0, _coreCount), 1080, 24);
+        _layout.ShowCores(Math.Clamp(count, 0, _coreCount), OverlayLayout.RefHeight, 24);
         SyncChecks();
         Rebuild();
     }
@@ -287,11 +287,11 @@ public partial class OverlayEditorWindow : Window
         if (graph is null || fps is null || !fps.Visible) return;
         var fpsBox = Preview.Children.OfType<Border>().FirstOrDefault(b => b.Tag as string == "fps");
         if (fpsBox is null) return;
-        // Takes the FPS box's bottom edge plus a 4-unit gap, as a fraction of PH; with PH 540,
-        // scale 0.5 and a box at top 20 and 40 high, top = 62/540 ≈ 0.115.
-        double top = (Canvas.GetTop(fpsBox) + fpsBox.DesiredSize.Height) / PH + 4 * _scale / PH;
+        // Takes the FPS box's bottom edge plus a 4-unit gap, as a fraction of PreviewHeight; with
+        // PreviewHeight 540, scale 0.5 and a box at top 20 and 40 high, top = 62/540 ≈ 0.115.
+        double top = (Canvas.GetTop(fpsBox) + fpsBox.DesiredSize.Height) / PreviewHeight + 4 * _scale / PreviewHeight;
         // Fraction of height the graph takes up; at size 1 and scale 0.5 this is 28/540 ≈ 0.052.
-        double height = 56 * graph.Size * _scale / PH;
+        double height = 56 * graph.Size * _scale / PreviewHeight;
         // Candidates are visible widgets that start at or below the graph's top (with a 0.002
         // tolerance) and lie within 0.4 of the FPS box horizontally.
         var below = _layout.Widgets
@@ -323,7 +323,7 @@ public partial class OverlayEditorWindow : Window
         if (Scroller.ActualWidth <= 0 || Scroller.ActualHeight <= 0) return;
         // Chooses the largest zoom at which the whole canvas fits both ways, kept inside the
         // slider's range.
-        ZoomSlider.Value = Math.Clamp(Math.Min(Scroller.ActualWidth / PW, Scroller.ActualHeight / PH),
+        ZoomSlider.Value = Math.Clamp(Math.Min(Scroller.ActualWidth / PreviewWidth, Scroller.ActualHeight / PreviewHeight),
             ZoomSlider.Minimum, ZoomSlider.Maximum);
         ZoomText.Text = $"{Math.Round(ZoomSlider.Value * 100)}%";
     }
@@ -350,8 +350,8 @@ public partial class OverlayEditorWindow : Window
     {
         Preview.Children.Clear();
         // Dashed-free centre cross lines, the first children, so every box is drawn over them.
-        Preview.Children.Add(Line(PW / 2, 0, PW / 2, PH, Center));
-        Preview.Children.Add(Line(0, PH / 2, PW, PH / 2, Center));
+        Preview.Children.Add(Line(PreviewWidth / 2, 0, PreviewWidth / 2, PreviewHeight, Center));
+        Preview.Children.Add(Line(0, PreviewHeight / 2, PreviewWidth, PreviewHeight / 2, Center));
         foreach (var widget in _layout.Widgets)
         {
             if (!widget.Visible) continue;
@@ -367,7 +367,7 @@ public partial class OverlayEditorWindow : Window
             box.MouseLeftButtonDown += Box_Down;
             box.MouseMove += Box_Move;
             box.MouseLeftButtonUp += Box_Up;
-            Point at = OverlayParts.Position(box, widget, PW, PH);
+            Point at = OverlayParts.Position(box, widget, PreviewWidth, PreviewHeight);
             Canvas.SetLeft(box, at.X);
             Canvas.SetTop(box, at.Y);
             Preview.Children.Add(box);
@@ -390,7 +390,7 @@ public partial class OverlayEditorWindow : Window
         if (_brand is not null) Preview.Children.Remove(_brand);
         _brand = OverlayCard.Mark(_scale, _layout.Opacity);
         Preview.Children.Add(_brand);
-        OverlayParts.PlaceBrand(_brand, Boxes(), PW, PH, _layout.BrandHidden);
+        OverlayParts.PlaceBrand(_brand, Boxes(), PreviewWidth, PreviewHeight, _layout.BrandHidden);
         foreach (var (key, _, _) in OverlayKinds.Groups)
         {
             bool framed = _layout.Framed.Contains(key);
@@ -466,27 +466,27 @@ public partial class OverlayEditorWindow : Window
         double step = _layout.GridStep * _scale;
         // Snaps the block's edges to the grid, to other boxes' edges or to the centre line within
         // 4 pixels, and also returns the line to show as a guide.
-        var (snappedX, lineX) = OverlayGrid.Snap(x, area.Width, PW, step,
-            others.SelectMany(r => new[] { r.Left, r.Right }).Append(PW / 2), 4);
-        var (snappedY, lineY) = OverlayGrid.Snap(y, area.Height, PH, step,
-            others.SelectMany(r => new[] { r.Top, r.Bottom }).Append(PH / 2), 4);
+        var (snappedX, lineX) = OverlayGrid.Snap(x, area.Width, PreviewWidth, step,
+            others.SelectMany(r => new[] { r.Left, r.Right }).Append(PreviewWidth / 2), 4);
+        var (snappedY, lineY) = OverlayGrid.Snap(y, area.Height, PreviewHeight, step,
+            others.SelectMany(r => new[] { r.Top, r.Bottom }).Append(PreviewHeight / 2), 4);
         double dx = snappedX - area.X;
         double dy = snappedY - area.Y;
         _guideX.Visibility = _guideY.Visibility = Visibility.Collapsed;
-        if (lineX is double gx) Show(_guideX, gx, 0, gx, PH);
-        if (lineY is double gy) Show(_guideY, 0, gy, PW, gy);
+        if (lineX is double gx) Show(_guideX, gx, 0, gx, PreviewHeight);
+        if (lineY is double gy) Show(_guideY, 0, gy, PreviewWidth, gy);
         // When snapping leaves the block in place, nothing is moved and frames are not redrawn.
         if (dx == 0 && dy == 0) return;
         // Moves are made in screen fractions; a 10-pixel move on a 960-wide preview is 10/960.
-        _layout.Move(kind, dx / PW, dy / PH);
+        _layout.Move(kind, dx / PreviewWidth, dy / PreviewHeight);
         // Boxes are placed from the layout's coordinates after Move, so the canvas shows what the
         // layout now holds.
         foreach (var box in moving)
         {
             var widget = _layout.Get((string)box.Tag);
             if (widget is null) continue;
-            Canvas.SetLeft(box, widget.X * PW);
-            Canvas.SetTop(box, widget.Y * PH);
+            Canvas.SetLeft(box, widget.X * PreviewWidth);
+            Canvas.SetTop(box, widget.Y * PreviewHeight);
         }
         DrawFrames();
         // DrawFrames added frames after the guides, so a raised ZIndex keeps the guides on top.
@@ -520,7 +520,7 @@ public partial class OverlayEditorWindow : Window
         if (!_ready) return;
         var widget = _layout.Get(_selected);
         if (widget is null) return;
-        _layout.Resize(_selected, e.NewValue, 1080);
+        _layout.Resize(_selected, e.NewValue, OverlayLayout.RefHeight);
         // When the layout's Resize produces a different size than requested, the slider is moved
         // back to the stored size without triggering this handler again.
         if (Math.Abs(widget.Size - e.NewValue) > 0.001)
@@ -648,23 +648,23 @@ public partial class OverlayEditorWindow : Window
         // Shift nudges by 1 layout unit, otherwise by one grid step; either is scaled to preview
         // pixels and then to a screen fraction.
         double step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 1 : _layout.GridStep;
-        // With GridStep 20, scale 0.5 and PW 960, one Right press moves X by 10/960 ≈ 0.0104.
-        _layout.Move(_selected, dx * step * _scale / PW, dy * step * _scale / PH);
+        // With GridStep 20, scale 0.5 and PreviewWidth 960, one Right press moves X by 10/960 ≈ 0.0104.
+        _layout.Move(_selected, dx * step * _scale / PreviewWidth, dy * step * _scale / PreviewHeight);
         Rebuild();
         e.Handled = true;
     }
 
-    private void CardsSimple_Click(object sender, RoutedEventArgs e) => LoadCards("egyszeru", "card_simple");
+    private void CardsSimple_Click(object sender, RoutedEventArgs e) => LoadCards(OverlayLayout.CardsSimple, "card_simple");
 
-    private void CardsMedium_Click(object sender, RoutedEventArgs e) => LoadCards("kozepes", "card_cpu");
+    private void CardsMedium_Click(object sender, RoutedEventArgs e) => LoadCards(OverlayLayout.CardsMedium, "card_cpu");
 
-    private void CardsFull_Click(object sender, RoutedEventArgs e) => LoadCards("teljes", "card_full");
+    private void CardsFull_Click(object sender, RoutedEventArgs e) => LoadCards(OverlayLayout.CardsFull, "card_full");
 
     private void LoadCards(string name, string select)
     {
         // Card presets are built for RefWidth by 1080, so they match the preview's aspect ratio,
         // and they keep the current opacity.
-        Load(OverlayLayout.CardPreset(name, RefWidth, 1080, _layout.Opacity));
+        Load(OverlayLayout.CardPreset(name, RefWidth, OverlayLayout.RefHeight, _layout.Opacity));
         Select(select);
     }
 
@@ -679,13 +679,13 @@ public partial class OverlayEditorWindow : Window
     }
 
     private void PresetTable_Click(object sender, RoutedEventArgs e) =>
-        Load(OverlayLayout.Table(RefWidth, 1080, _layout.Opacity));
+        Load(OverlayLayout.Table(RefWidth, OverlayLayout.RefHeight, _layout.Opacity));
 
-    private void PresetBasic_Click(object sender, RoutedEventArgs e) => ApplyPreset("alap");
+    private void PresetBasic_Click(object sender, RoutedEventArgs e) => ApplyPreset(OverlayLayout.PresetBasic);
 
-    private void PresetFpsOnly_Click(object sender, RoutedEventArgs e) => ApplyPreset("csak_fps");
+    private void PresetFpsOnly_Click(object sender, RoutedEventArgs e) => ApplyPreset(OverlayLayout.PresetFpsOnly);
 
-    private void PresetDetailed_Click(object sender, RoutedEventArgs e) => ApplyPreset("reszletes");
+    private void PresetDetailed_Click(object sender, RoutedEventArgs e) => ApplyPreset(OverlayLayout.PresetDetailed);
 
     private void ApplyPreset(string name) => Load(OverlayLayout.Preset(name, _layout.Opacity));
 

@@ -35,8 +35,8 @@ public static class OverlayParts
 
     // One brush per point of the palette, built once.
     static readonly Dictionary<string, Brush> Tints =
-        OverlayColors.All.ToDictionary(c => c.Item1, c => Freeze(new SolidColorBrush(
-            Color.FromRgb((byte)(c.Item3>>16), (byte)(c.Item3>>8), (byte)c.Item3))));
+        OverlayColors.All.ToDictionary(c => c.Key, c => Freeze(new SolidColorBrush(
+            Color.FromRgb((byte)(c.Argb>>16), (byte)(c.Argb>>8), (byte)c.Argb))));
     static readonly Brush Dim = Freeze(new(Color.FromRgb(0xA8, 0xA3, 0xB5)));
 
     /// <summary>
@@ -126,7 +126,7 @@ public static class OverlayParts
         var widget = box.DataContext as OverlayWidget;
 
         // The label with a trailing space — or nothing when the widget shows its value alone.
-        string L(string label) => !(widget?.ValueOnly ?? false) ? label + " " : "";
+        string Label(string label) => !(widget?.ValueOnly ?? false) ? label + " " : "";
 
         // Without this reset, a tint removed from the widget or last pass's fps colour would
         // linger on kinds that never set Foreground.
@@ -141,26 +141,26 @@ public static class OverlayParts
                 break;
             case "frametime": t.Text = $"{v.FrametimeMs:0.0} ms"; break;
             // Only a positive 1% low is shown, so both null and 0 produce a dash.
-            case "low1":      t.Text = L("1% low") + (v.Low1 is > 0 and var x ? Math.Round(x).ToString() : "–"); break;
-            case "gpu":       t.Text = L("GPU") + (v.Gpu is { } g ? $"{Math.Round(g)}%" : "–"); break;
-            case "cpu":       t.Text = L("CPU") + (v.Cpu is { } c ? $"{Math.Round(c)}%" : "–"); break;
+            case "low1":      t.Text = Label("1% low") + (v.Low1 is > 0 and var x ? Math.Round(x).ToString() : "–"); break;
+            case "gpu":       t.Text = Label("GPU") + (v.Gpu is { } g ? $"{Math.Round(g)}%" : "–"); break;
+            case "cpu":       t.Text = Label("CPU") + (v.Cpu is { } c ? $"{Math.Round(c)}%" : "–"); break;
             // The total is appended only when it is known and positive, giving used / total GB.
             // Otherwise only the used amount is shown.
-            case "vram":      t.Text = L("VRAM") + (v.VramGb is { } vr ? $"{Fmt.Gb(vr)}{(v.Hw?.VramTotalGb is > 0 and var vt ? $" / {Fmt.Gb(vt)}" : "")} GB" : "–"); break;
+            case "vram":      t.Text = Label("VRAM") + (v.VramGb is { } vr ? $"{Fmt.Gb(vr)}{(v.Hw?.VramTotalGb is > 0 and var vt ? $" / {Fmt.Gb(vt)}" : "")} GB" : "–"); break;
             // Name lines stay visible in the editor even when empty, so they can still be placed.
             case "gpu_name":  t.Text = v.GpuName; t.Foreground = Dim; visible = editor || !string.IsNullOrEmpty(v.GpuName); break;
             case "cpu_name":  t.Text = v.CpuName; t.Foreground = Dim; visible = editor || !string.IsNullOrEmpty(v.CpuName); break;
-            case "gpu_temp":  t.Text = L("GPU") + Val(v.Hw?.GpuTempC, " °C"); break;
-            case "gpu_clock": t.Text = L("GPU órajel") + Val(v.Hw?.GpuClockMhz, " MHz"); break;
-            case "gpu_mem_clock": t.Text = L("Mem. órajel") + Val(v.Hw?.GpuMemClockMhz, " MHz"); break;
-            case "gpu_power": t.Text = L("GPU") + Val(v.Hw?.GpuPowerW, " W"); break;
-            case "gpu_fan":   t.Text = L("Ventilátor") + Val(v.Hw?.GpuFanPct, "%"); break;
-            case "cpu_temp":  t.Text = L("CPU") + Val(v.Hw?.CpuTempC, " °C"); break;
-            case "cpu_clock": t.Text = L("CPU órajel") + Val(v.Hw?.CpuClockMhz, " MHz"); break;
-            case "cpu_power": t.Text = L("CPU") + Val(v.Hw?.CpuPowerW, " W"); break;
+            case "gpu_temp":  t.Text = Label("GPU") + Val(v.Hw?.GpuTempC, " °C"); break;
+            case "gpu_clock": t.Text = Label("GPU órajel") + Val(v.Hw?.GpuClockMhz, " MHz"); break;
+            case "gpu_mem_clock": t.Text = Label("Mem. órajel") + Val(v.Hw?.GpuMemClockMhz, " MHz"); break;
+            case "gpu_power": t.Text = Label("GPU") + Val(v.Hw?.GpuPowerW, " W"); break;
+            case "gpu_fan":   t.Text = Label("Ventilátor") + Val(v.Hw?.GpuFanPct, "%"); break;
+            case "cpu_temp":  t.Text = Label("CPU") + Val(v.Hw?.CpuTempC, " °C"); break;
+            case "cpu_clock": t.Text = Label("CPU órajel") + Val(v.Hw?.CpuClockMhz, " MHz"); break;
+            case "cpu_power": t.Text = Label("CPU") + Val(v.Hw?.CpuPowerW, " W"); break;
             // The total uses v.Hw without a null check, because ru having a value already proves
             // Hw is non-null.
-            case "ram":       t.Text = L("RAM") + (v.Hw?.RamUsedGb is { } ru ? $"{Fmt.Gb(ru)}{(v.Hw.RamTotalGb is { } rt ? $" / {Fmt.Gb(rt)}" : "")} GB" : "–"); break;
+            case "ram":       t.Text = Label("RAM") + (v.Hw?.RamUsedGb is { } ru ? $"{Fmt.Gb(ru)}{(v.Hw.RamTotalGb is { } rt ? $" / {Fmt.Gb(rt)}" : "")} GB" : "–"); break;
             // All second-GPU lines hide outside the editor when Hw.Gpu2 is absent, and the name
             // falls back to a fixed placeholder.
             case "gpu2_name": t.Text = v.Hw?.Gpu2?.Name ?? "2. videókártya"; t.Foreground = Dim;
@@ -175,12 +175,12 @@ public static class OverlayParts
                 // The recording time is floored at 0. Under 20 s the small run shows the target,
                 // so 12.7 s reads "0:12 / min. 0:20" in Dim, while 75 s reads "1:15 ✓" in green.
                 double rec = Math.Max(0, v.RecSeconds);
-                bool legal = rec >= 20;
+                bool legal = rec >= MeasurementResult.MinSeconds;
                 // The runs are rebuilt from scratch each pass; without the Clear they would pile
                 // up.
                 t.Inlines.Clear();
                 t.Inlines.Add(new Run("● REC"));
-                t.Inlines.Add(new Run("  " + Clock(rec) + (legal ? " ✓" : " / min. " + Clock(20)))
+                t.Inlines.Add(new Run("  " + Clock(rec) + (legal ? " ✓" : " / min. " + Clock(MeasurementResult.MinSeconds)))
                 {
                     // The time run is 65% of the block's size, still floored at 5, and carries its
                     // own colour, so the red below applies only to "● REC".

@@ -34,7 +34,7 @@ public partial class OverlayWindow : Window
     private const int WS_EX_NOACTIVATE = 0x8000000;
 
     // A pt-méretek képernyőtényezővel szorzódnak (magasság/1080, legalább 0,3).
-    private double Factor => Math.Max(0.3, Height / 1080.0);
+    private double Factor => Math.Max(0.3, Height / OverlayLayout.RefHeight);
 
     /// <summary>
     /// Refresh finds panels through this map, so a hidden widget, which never gets an entry, is
@@ -97,10 +97,10 @@ public partial class OverlayWindow : Window
 
         // Frames are added before any panel so they draw underneath, since later Canvas children
         // draw on top.
-        foreach (var token in _layout.Framed)
+        foreach (var group in _layout.Framed)
         {
             var frame = OverlayParts.GroupFrame(_layout.Opacity);
-            _frames[token] = frame;
+            _frames[group] = frame;
             Surface.Children.Add(frame);
         }
 

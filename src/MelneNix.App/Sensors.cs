@@ -59,19 +59,19 @@ public sealed class NvmlReader : IDisposable
                 if (NativeLibrary.TryLoad(c, out _lib)) break;
             if (_lib == IntPtr.Zero) return;
 
-            var init = F<InitFn>("nvmlInit_v2");
+            var init = Export<InitFn>("nvmlInit_v2");
             // A nonzero status means no NVML session, so nothing more is resolved and Available
             // stays false.
             if (init() != 0) return;
-            _shutdown = F<ShutdownFn>("nvmlShutdown");
-            var count = F<CountFn>("nvmlDeviceGetCount_v2");
-            var getByIndex = F<HandleFn>("nvmlDeviceGetHandleByIndex_v2");
-            _temp = F<TempFn>("nvmlDeviceGetTemperature");
-            _clock = F<ClockFn>("nvmlDeviceGetClockInfo");
-            _power = F<UIntFn>("nvmlDeviceGetPowerUsage");
-            _fan = F<UIntFn>("nvmlDeviceGetFanSpeed");
-            _mem = F<MemFn>("nvmlDeviceGetMemoryInfo");
-            var getName = F<NameFn>("nvmlDeviceGetName");
+            _shutdown = Export<ShutdownFn>("nvmlShutdown");
+            var count = Export<CountFn>("nvmlDeviceGetCount_v2");
+            var getByIndex = Export<HandleFn>("nvmlDeviceGetHandleByIndex_v2");
+            _temp = Export<TempFn>("nvmlDeviceGetTemperature");
+            _clock = Export<ClockFn>("nvmlDeviceGetClockInfo");
+            _power = Export<UIntFn>("nvmlDeviceGetPowerUsage");
+            _fan = Export<UIntFn>("nvmlDeviceGetFanSpeed");
+            _mem = Export<MemFn>("nvmlDeviceGetMemoryInfo");
+            var getName = Export<NameFn>("nvmlDeviceGetName");
 
             // Minden kártya külön mérhető; a legtöbb VRAM-mal rendelkező lesz az alapértelmezett.
             if (count(out var n) != 0) return;
@@ -104,7 +104,7 @@ public sealed class NvmlReader : IDisposable
     }
 
     // Egyetlen meghiúsuló csatorna ne húzza be a többit.
-    double? U(UIntFn? f, IntPtr dev, double div = 1.0)
+    double? ReadScaled(UIntFn? f, IntPtr dev, double div = 1.0)
     {
         // Returns null if the function is unresolved, the handle is zero, the call returns a
         // nonzero status or it throws. Otherwise it returns the raw value over div, e.g. power
@@ -128,7 +128,7 @@ public sealed class NvmlReader : IDisposable
         try { if (_clock!(dev, 0, out var c) == 0) clkG = c; } catch { }
         try { if (_clock!(dev, 2, out var c) == 0) clkM = c; } catch { }
         try { if (_mem!(dev, out var m) == 0) { vUsed = m.Used / 1073741824.0; vTotal = m.Total / 1073741824.0; } } catch { }
-        return (temp, clkG, clkM, U(_power, dev, 1000.0), U(_fan, dev), vUsed, vTotal);
+        return (temp, clkG, clkM, ReadScaled(_power, dev, 1000.0), ReadScaled(_fan, dev), vUsed, vTotal);
     }
 
     public void Dispose()
@@ -140,7 +140,7 @@ public sealed class NvmlReader : IDisposable
     /// GetExport throws on a missing name, which sends the constructor to its catch and leaves the
     /// reader unavailable.
     /// </summary>
-    T F<T>(string name) where T : Delegate
+    T Export<T>(string name) where T : Delegate
         => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(_lib, name));
 
     delegate int InitFn();
@@ -193,7 +193,7 @@ public sealed class AmdReader : IDisposable
 
     public AmdReader()
     {
-        var diag = new System.Text.StringBuilder();
+        var diag = new StringBuilder();
         try
         {
             // Előző futáson meghalt: az ADL kódját betöltve nem biztonságos újból megpróbálni.
@@ -207,22 +207,22 @@ public sealed class AmdReader : IDisposable
             // process dies inside ADL; later runs then skip AMD entirely.
             File.WriteAllText(Marker, DateTime.Now.ToString("O"));
 
-            var create = F<CreateFn>("ADL2_Main_Control_Create");
+            var create = Export<CreateFn>("ADL2_Main_Control_Create");
             if (create(Alloc, 1, out _ctx) != 0 || _ctx == IntPtr.Zero)
             {
                 diag.AppendLine("ADL2_Main_Control_Create: sikertelen");
                 return;
             }
-            _destroy = F<DestroyFn>("ADL2_Main_Control_Destroy");
-            var numberOfAdapters = F<CountFn>("ADL2_Adapter_NumberOfAdapters_Get");
-            var infoGet = F<InfoFn>("ADL2_Adapter_AdapterInfo_Get");
+            _destroy = Export<DestroyFn>("ADL2_Main_Control_Destroy");
+            var numberOfAdapters = Export<CountFn>("ADL2_Adapter_NumberOfAdapters_Get");
+            var infoGet = Export<InfoFn>("ADL2_Adapter_AdapterInfo_Get");
             // These query exports are optional: a missing one disables only its path, while the
             // create, count and info exports above must exist.
-            _query = FOpt<LogFn>("ADL2_New_QueryPMLogData_Get");
-            _temp = FOpt<TempFn>("ADL2_OverdriveN_Temperature_Get");
-            _perf = FOpt<PerfFn>("ADL2_OverdriveN_PerformanceStatus_Get");
-            _fan = FOpt<FanFn>("ADL2_Overdrive6_FanSpeed_Get");
-            _power = FOpt<PowerFn>("ADL2_Overdrive6_CurrentPower_Get");
+            _query = OptionalExport<LogFn>("ADL2_New_QueryPMLogData_Get");
+            _temp = OptionalExport<TempFn>("ADL2_OverdriveN_Temperature_Get");
+            _perf = OptionalExport<PerfFn>("ADL2_OverdriveN_PerformanceStatus_Get");
+            _fan = OptionalExport<FanFn>("ADL2_Overdrive6_FanSpeed_Get");
+            _power = OptionalExport<PowerFn>("ADL2_Overdrive6_CurrentPower_Get");
             _log = Marshal.AllocCoTaskMem(LogBuffer);
 
             // A count outside 1 to 64 is rejected before the info buffer is sized at 1572 × n
@@ -257,19 +257,19 @@ public sealed class AmdReader : IDisposable
 
                     // Két olvasási út: a PMLog-rekord és a régi egyedi Overdrive-hívások;
                     // az a kártya nyer, amelyiken több adat olvasható.
-                    var rc_log = Query(index);
+                    var pmLog = Query(index);
                     bool old = _temp is not null && _temp(_ctx, index, 1, out var tc) == 0 && tc > 0;
                     // The score is the PMLog sensor count plus one for a working old temperature
                     // call, e.g. 12 sensors plus a reading give 13. Because best starts at 0, an
                     // adapter scoring 0 is never chosen, and on a tie the earlier entry stays.
-                    int score = (rc_log is null ? 0 : rc_log.Count) + (old ? 1 : 0);
-                    diag.AppendLine($"#{index} {name} gyártó={vendor} régi={old} PMLog={(rc_log is null ? "nincs" : string.Join(' ', rc_log.Select(x => $"{x.Key}={x.Value}")))}");
+                    int score = (pmLog is null ? 0 : pmLog.Count) + (old ? 1 : 0);
+                    diag.AppendLine($"#{index} {name} gyártó={vendor} régi={old} PMLog={(pmLog is null ? "nincs" : string.Join(' ', pmLog.Select(x => $"{x.Key}={x.Value}")))}");
                     if (score > best)
                     {
                         best = score;
                         _adapter = index;
                         Name = name;
-                        _usesLog = rc_log is { Count: > 0 };
+                        _usesLog = pmLog is { Count: > 0 };
                         _usesOld = old;
                     }
                 }
@@ -387,9 +387,9 @@ public sealed class AmdReader : IDisposable
         _adapter = -1;
     }
 
-    T F<T>(string name) where T : Delegate
+    T Export<T>(string name) where T : Delegate
         => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(_lib, name));
-    T? FOpt<T>(string name) where T : Delegate
+    T? OptionalExport<T>(string name) where T : Delegate
         => NativeLibrary.TryGetExport(_lib, name, out var p) ? Marshal.GetDelegateForFunctionPointer<T>(p) : null;
 
     delegate int CreateFn(MallocCb cb, int enumConnected, out IntPtr ctx);

@@ -209,14 +209,14 @@ public sealed class Telemetry : IDisposable
         // VRAM, so the counter-based VRAM and the DXGI size fill in.
         if (a.NvDev != 0) hw = _nvml.Read(a.NvDev);
         else if (a.Amd && _amd is not null) { var s = _amd.Read(); hw = (s.Item1, s.Item2, s.Item3, s.Item4, s.Item5, null, null); }
-        return new GpuSample(a.Name, r.Load, hw.vram ?? r.Vram, hw.vramTotal ?? ((a.Luid is not null && a.DedicatedGb > 0) ? (double?)a.DedicatedGb : null),
+        return new GpuSample(a.Name, r.Load, hw.vram ?? r.Vram, hw.vramTotal ?? ((a.Luid is not null && a.DedicatedGb > 0) ? a.DedicatedGb : null),
                              hw.temp, hw.clock, hw.mclk, hw.power, hw.fan);
     }
 
     /// <summary>
     /// Returns GPU load, CPU load and GPU VRAM in GiB. The full set of readings goes to `Hw`.
     /// </summary>
-    public (double? load, double? temp, double? vram) Sample(int gamePid = 0)
+    public (double? gpu, double? cpu, double? vram) Sample(int gamePid = 0)
     {
         // Counters older than ten seconds are rebuilt before reading.
         if ((DateTime.Now - _lastRefresh).TotalSeconds > 10) Refresh();
@@ -252,11 +252,11 @@ public sealed class Telemetry : IDisposable
         var g = Build(main);
         GpuSample? g2 = other is null ? null : Build(other);
         PrimaryName = g.Name;
-        var (ram, swap) = SystemMemory.Read();
-        var cP = CpuPowerW();
+        var (ram, ramTotal) = SystemMemory.Read();
+        var cpuPower = CpuPowerW();
 
         Hw = new HwSample(g.Load, cpu, g.VramGb, g.VramTotalGb, g.TempC, g.ClockMhz, g.MemClockMhz, g.PowerW, g.FanPct,
-                          CpuTempC(), cpuClk is > 0 ? cpuClk : null, cP, ram, swap, g2, CoresEnabled ? ReadCores() : null);
+                          CpuTempC(), cpuClk is > 0 ? cpuClk : null, cpuPower, ram, ramTotal, g2, CoresEnabled ? ReadCores() : null);
         return (g.Load, cpu, g.VramGb);
     }
 

@@ -33,14 +33,14 @@ public partial class UploadWindow : Window
         InitializeComponent();
         if (schedule)
         {
-            PubPanel.Visibility = System.Windows.Visibility.Visible;
+            PubPanel.Visibility = Visibility.Visible;
             // Setting the date raises PubDate_Changed, so the "later" option starts out selected.
             PubDate.SelectedDate = DateTime.Today.AddDays(1);
         }
 
         // The start time goes on a new line and the game version is appended only when each is
         // present.
-        Head.Text = $"{r.Game} · {System.Math.Round(r.AverageFps)} FPS átlag ({r.DurationSeconds:0} mp)"
+        Head.Text = $"{r.Game} · {Math.Round(r.AverageFps)} FPS átlag ({r.DurationSeconds:0} mp)"
             + (r.Started is { } st ? $"\nMérés ideje: {st:yyyy. MM. dd. HH:mm}" : "")
             + (info.GameVersion != null ? " · játék verziója: " + info.GameVersion : "");
         GameName.Text = r.Game;
@@ -71,7 +71,7 @@ public partial class UploadWindow : Window
                 s.Note,
             }.Where(x => x != null)));
         }
-        else if (info.WindowResolution is String res)
+        else if (info.WindowResolution is string res)
         {
             // Az ablak mérete nem mindig a játék belső felbontása (keret, képernyőméret), ezért
             // csak felajánljuk, ha máshonnan nem volt felismerés; nem úgy kezeljük, mintha biztos lenne.
@@ -107,7 +107,7 @@ public partial class UploadWindow : Window
     private void Public_Click(object sender, RoutedEventArgs e)
         => PubPanel.IsEnabled = Public.IsChecked == true;
 
-    private void PubDate_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void PubDate_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (PubDate.SelectedDate != null) PubLater.IsChecked = true;
     }
